@@ -420,7 +420,7 @@ class HotkeyWindow : NativeWindow, IDisposable {
 
   public HotkeyWindow(Action action) {
     restore = action;
-    CreateHandle(new CreateParams());
+    CreateHandle(new CreateParams { Caption = "" });
     Registered = RegisterHotKey(Handle, 1, 0x0001 | 0x0002 | 0x4000, (uint)'P');
   }
 
