@@ -105,9 +105,9 @@ class TrayHost : ApplicationContext {
     ambienceItem = Make("昼夜模式", "Time of day", "ambience", "");
     string[] cnAmbience = { "自动（按作息）", "白天", "黄昏", "夜晚" };
     string[] enAmbience = { "Auto by clock", "Day", "Evening", "Night" };
-    string[] ambienceKeys = { "auto", "clear", "ambience", "size" };
+    string[] ambienceIcons = { "auto", "clear", "ambience", "size" };
     for (int i = 0; i < 4; i++) {
-      ambienceChoices[i] = Make(cnAmbience[i], enAmbience[i], ambienceKeys[i], "ambience-" + i);
+      ambienceChoices[i] = Make(cnAmbience[i], enAmbience[i], ambienceIcons[i], "ambience-" + i);
       ambienceItem.DropDownItems.Add(ambienceChoices[i]);
     }
     StyleDrop(ambienceItem.DropDown);
@@ -117,10 +117,10 @@ class TrayHost : ApplicationContext {
     weatherItem = Make("窗景天气", "Weather", "weather", "");
     string[] cnWeather = { "自动（按季节）", "下雨", "晴天", "落雪", "樱花" };
     string[] enWeather = { "Auto by season", "Rain", "Clear", "Snow", "Sakura" };
-    string[] weatherCmds = { "auto", "rain", "clear", "snow", "sakura" };
+    string[] weatherIcons = { "auto", "rain", "clear", "snow", "sakura" };
     for (int i = 0; i < 5; i++) {
       string cmd = i == 0 ? "weather-auto" : "weather-" + WeatherKeys[i];
-      weatherChoices[i] = Make(cnWeather[i], enWeather[i], weatherCmds[i], cmd);
+      weatherChoices[i] = Make(cnWeather[i], enWeather[i], weatherIcons[i], cmd);
       weatherItem.DropDownItems.Add(weatherChoices[i]);
     }
     StyleDrop(weatherItem.DropDown);
