@@ -106,7 +106,7 @@ class TrayHost : ApplicationContext {
     string[] cnAmbience = { "自动（按作息）", "白天", "黄昏", "夜晚" };
     string[] enAmbience = { "Auto by clock", "Day", "Evening", "Night" };
     string[] ambienceIcons = { "auto", "clear", "ambience", "size" };
-    for (int i = 0; i < 4; i++) {
+    for (int i = 0; i < ambienceChoices.Length; i++) {
       ambienceChoices[i] = Make(cnAmbience[i], enAmbience[i], ambienceIcons[i], "ambience-" + i);
       ambienceItem.DropDownItems.Add(ambienceChoices[i]);
     }
@@ -118,7 +118,7 @@ class TrayHost : ApplicationContext {
     string[] cnWeather = { "自动（按季节）", "下雨", "晴天", "落雪", "樱花" };
     string[] enWeather = { "Auto by season", "Rain", "Clear", "Snow", "Sakura" };
     string[] weatherIcons = { "auto", "rain", "clear", "snow", "sakura" };
-    for (int i = 0; i < 5; i++) {
+    for (int i = 0; i < weatherChoices.Length; i++) {
       string cmd = i == 0 ? "weather-auto" : "weather-" + WeatherKeys[i];
       weatherChoices[i] = Make(cnWeather[i], enWeather[i], weatherIcons[i], cmd);
       weatherItem.DropDownItems.Add(weatherChoices[i]);
@@ -129,7 +129,7 @@ class TrayHost : ApplicationContext {
     sizeItem = Make("窗口大小", "Size", "size", "");
     string[] cnSizes = { "1x 标准", "2x 放大", "3x 最大" };
     string[] enSizes = { "1x", "2x", "3x" };
-    for (int i = 0; i < 3; i++) {
+    for (int i = 0; i < sizeChoices.Length; i++) {
       sizeChoices[i] = Make(cnSizes[i], enSizes[i], "size" + (i + 1), "size-" + (i + 1));
       sizeItem.DropDownItems.Add(sizeChoices[i]);
     }
